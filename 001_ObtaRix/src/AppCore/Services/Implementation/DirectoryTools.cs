@@ -1,0 +1,63 @@
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging;
+
+namespace ObtaRix.AppCore.Services.Implementation;
+
+public class DirectoryTools
+{
+    private readonly ILogger<DirectoryTools> _logger;
+
+    public DirectoryTools(ILogger<DirectoryTools> logger)
+    {
+        _logger = logger;
+    }
+
+    public ChatContext? Context { get; set; }
+
+    private string WorkingFolder => Context?.WorkingFolder ?? throw new InvalidOperationException("No context set");
+
+    public string ListDirectories(bool includeSubfolders = false)
+    {
+        _logger.LogInformation("AI tool called: ListDirectories(includeSubfolders={IncludeSubfolders})", includeSubfolders);
+
+        try
+        {
+            var searchOption = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var directories = Directory.GetDirectories(WorkingFolder, "*", searchOption);
+
+            var results = directories.Select(d => new
+            {
+                Path = Path.GetRelativePath(WorkingFolder, d).Replace('\\', '/'),
+                FileCount = Directory.GetFiles(d).Length
+            }).ToList();
+
+            var result = System.Text.Json.JsonSerializer.Serialize(new
+            {
+                WorkingFolder,
+                TotalDirectories = results.Count,
+                Directories = results
+            }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+
+            return result;
+        }
+        catch (Exception ex)
+        {
+            return System.Text.Json.JsonSerializer.Serialize(new { error = $"Failed to list directories: {ex.Message}" });
+        }
+    }
+
+    public int CountDirectories(bool includeSubfolders = false)
+    {
+        _logger.LogInformation("AI tool called: CountDirectories(includeSubfolders={IncludeSubfolders})", includeSubfolders);
+
+        try
+        {
+            var searchOption = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            return Directory.GetDirectories(WorkingFolder, "*", searchOption).Length;
+        }
+        catch
+        {
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using ObtaRix.AppWindow.ViewModels;
+
+namespace ObtaRix.AppWindow.Services;
+
+/// <summary>
+/// WPF implementation of ISettingsDialogService.
+/// Shows the SettingsWindow modally over the current application main window.
+/// </summary>
+public class WpfSettingsDialogService : ISettingsDialogService
+{
+    public void ShowSettings(UpdateViewModel updateViewModel)
+    {
+        var settingsViewModel = new SettingsViewModel(updateViewModel);
+        var window = new SettingsWindow(settingsViewModel)
+        {
+            Owner = System.Windows.Application.Current.MainWindow
+        };
+
+        window.ShowDialog();
+    }
+}
