@@ -31,6 +31,33 @@ public class TokenExchangeRequest
 }
 
 /// <summary>
+/// Tokens issued by the token and refresh endpoints.
+/// </summary>
+public class TokenResponse
+{
+    public required string AccessToken { get; set; }
+    public required string RefreshToken { get; set; }
+
+    /// <summary>
+    /// Lifetime of the access token in seconds.
+    /// </summary>
+    public int ExpiresIn { get; set; }
+
+    /// <summary>
+    /// Lifetime of the refresh token in seconds.
+    /// </summary>
+    public int RefreshExpiresIn { get; set; }
+}
+
+/// <summary>
+/// The signed-in user, from the userinfo endpoint.
+/// </summary>
+public class UserInfoResponse
+{
+    public required string Email { get; set; }
+}
+
+/// <summary>
 /// Error response for API requests.
 /// </summary>
 public class ApiErrorResponse

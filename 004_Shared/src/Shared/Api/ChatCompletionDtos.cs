@@ -28,6 +28,16 @@ public class ChatCompletionResponse
     public string? FinishReason { get; set; }
 }
 
+/// <summary>
+/// Token usage of one completion.
+/// </summary>
+public class UsageDto
+{
+    public long InputTokens { get; set; }
+    public long OutputTokens { get; set; }
+    public long TotalTokens { get; set; }
+}
+
 // ---------------------------------------------------------------------------
 // Chat message DTOs
 // ---------------------------------------------------------------------------

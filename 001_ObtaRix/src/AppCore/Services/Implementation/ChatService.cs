@@ -183,7 +183,7 @@ public class ChatService : IChatService
             // Determine model tier based on analysis
             var selectedTier = analysis.IsTaskClear
                 ? TaskAnalyzer.GetModelTierForComplexity(analysis.Complexity)
-                : ModelTier.Strong; // If not clear, use strong model (shouldn't happen, but fallback)
+                : ModelTier.Advanced; // If not clear, use strong model (shouldn't happen, but fallback)
 
             _logger.LogInformation(
                 "Model selection: TaskClear={IsTaskClear}, Complexity={Complexity}, Tier={Tier}, RequiresPlan={RequiresPlan}",
@@ -471,6 +471,9 @@ public class ChatService : IChatService
                 _currentSession.IsAskingQuestion = true;
             });
         }
+
+        // Forward event to consumers
+        QuestionAsked?.Invoke(this, e);
     }
 
     private void OnQuestionDismissed(object? sender, EventArgs e)

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
+using ObtaRix.AppCore.Models;
 
 namespace ObtaRix.AppCore.Services.Implementation;
 
@@ -45,6 +46,14 @@ public class DirectoryTools
             return System.Text.Json.JsonSerializer.Serialize(new { error = $"Failed to list directories: {ex.Message}" });
         }
     }
+
+    /// <summary>
+    /// Lists the files of a folder and its subfolders that match a glob filter (all files when null).
+    /// </summary>
+    public Task<FileTreeItem[]> ListFilesAsync(string folderPath, string? filter) =>
+        Task.Run(() => Directory.GetFiles(folderPath, filter ?? "*", SearchOption.AllDirectories)
+            .Select(f => new FileTreeItem(Path.GetFileName(f), Path.GetRelativePath(folderPath, f), new FileInfo(f).Length))
+            .ToArray());
 
     public int CountDirectories(bool includeSubfolders = false)
     {

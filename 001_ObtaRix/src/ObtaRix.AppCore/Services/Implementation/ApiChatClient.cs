@@ -286,11 +286,11 @@ public class ApiChatClient : IChatClient
     private static ModelTier ParseModelTier(string? tierName)
     {
         if (string.IsNullOrEmpty(tierName))
-            return ModelTier.Cheap;
+            return ModelTier.Low;
 
         return Enum.TryParse<ModelTier>(tierName, true, out var tier)
             ? tier
-            : ModelTier.Cheap;
+            : ModelTier.Low;
     }
 
     private static ChatFinishReason? ParseFinishReason(string? reason)

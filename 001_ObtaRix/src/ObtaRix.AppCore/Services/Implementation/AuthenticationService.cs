@@ -29,6 +29,8 @@ public class AuthenticationService : IAuthenticationService
 
     public event EventHandler<bool>? AuthenticationStateChanged;
 
+    public bool IsAuthenticated { get; private set; }
+
     public AuthenticationService(
         ITokenStorageService tokenStorage,
         HttpClient httpClient,
@@ -48,7 +50,7 @@ public class AuthenticationService : IAuthenticationService
         var accessToken = await _tokenStorage.GetAccessTokenAsync();
         if (string.IsNullOrEmpty(accessToken))
         {
-            return false;
+            return IsAuthenticated = false;
         }
 
         // Check if the token is expired
@@ -56,10 +58,10 @@ public class AuthenticationService : IAuthenticationService
         {
             // Try to refresh
             var refreshToken = await _tokenStorage.GetRefreshTokenAsync();
-            return !string.IsNullOrEmpty(refreshToken);
+            return IsAuthenticated = !string.IsNullOrEmpty(refreshToken);
         }
 
-        return true;
+        return IsAuthenticated = true;
     }
 
     public async Task<bool> LoginAsync()
@@ -141,6 +143,7 @@ public class AuthenticationService : IAuthenticationService
             await _tokenStorage.StoreTokensAsync(tokens);
 
             _logger.LogInformation("Authentication successful");
+            IsAuthenticated = true;
             AuthenticationStateChanged?.Invoke(this, true);
             return true;
         }
@@ -195,6 +198,7 @@ public class AuthenticationService : IAuthenticationService
         finally
         {
             await _tokenStorage.ClearTokensAsync();
+            IsAuthenticated = false;
             AuthenticationStateChanged?.Invoke(this, false);
         }
     }
@@ -221,6 +225,7 @@ public class AuthenticationService : IAuthenticationService
                 {
                     // Refresh token is invalid, clear everything
                     await _tokenStorage.ClearTokensAsync();
+                    IsAuthenticated = false;
                     AuthenticationStateChanged?.Invoke(this, false);
                     return null;
                 }

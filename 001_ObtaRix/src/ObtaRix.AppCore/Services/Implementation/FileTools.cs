@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using ObtaRix.AppCore.Models;
 
 namespace ObtaRix.AppCore.Services.Implementation;
 

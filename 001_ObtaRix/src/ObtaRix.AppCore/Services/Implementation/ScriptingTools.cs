@@ -2,8 +2,14 @@ using System.Text;
 using System.Text.Json;
 using DotNetIsolator;
 using Microsoft.Extensions.Logging;
+using ObtaRix.AppCore.Models;
 
 namespace ObtaRix.AppCore.Services.Implementation;
+
+/// <summary>
+/// Outcome of <see cref="ScriptingTools.RunScriptAsync"/>: the script's output, or its error.
+/// </summary>
+public record ScriptRunResult(bool Success, string Result, string Error);
 
 /// <summary>
 /// AI tools for executing JavaScript scripts against the files in the working directory.
@@ -137,6 +143,16 @@ function log(message) {{
             }
             return $"ERROR";
         }
+    }
+
+    /// <summary>
+    /// Runs a script in a folder, answering its output, or Deno's error when it fails.
+    /// </summary>
+    public async Task<ScriptRunResult> RunScriptAsync(string jsCode, string workingFolder)
+    {
+        Context = new ChatContext(workingFolder);
+        var success = await ExecuteScript(jsCode) == "SUCCESS";
+        return new ScriptRunResult(success, GetScriptOutput(), GetScriptError());
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public class TaskAnalyzer
         // Always use Fast tier for analysis (low token usage)
         _analyzeOptions = new ChatOptions
         {
-            ModelId = ModelTier.Fast.ToString(),
+            ModelId = ModelTier.Low.ToString(),
             MaxOutputTokens = 250, // Sufficient for JSON with all fields
             Temperature = 0.1f
         };
@@ -254,10 +254,10 @@ public class TaskAnalyzer
     {
         return complexity switch
         {
-            TaskComplexity.Low => ModelTier.Fast,
-            TaskComplexity.Medium => ModelTier.Balanced,
-            TaskComplexity.Advanced => ModelTier.Powerful,
-            _ => ModelTier.Fast
+            TaskComplexity.Low => ModelTier.Low,
+            TaskComplexity.Medium => ModelTier.Medium,
+            TaskComplexity.Advanced => ModelTier.Advanced,
+            _ => ModelTier.Low
         };
     }
 
@@ -290,7 +290,7 @@ public class TaskAnalyzer
             var messages = new List<ChatMessage> { new(ChatRole.User, prompt) };
             var options = new ChatOptions
             {
-                ModelId = ModelTier.Fast.ToString(),
+                ModelId = ModelTier.Low.ToString(),
                 MaxOutputTokens = 10,
                 Temperature = 0.0f
             };

@@ -10,6 +10,12 @@ namespace ObtaRix.AppCore.Services;
 public interface IAuthenticationService
 {
     /// <summary>
+    /// Gets whether the user is signed in, as sign-in, sign-out, a refused token refresh
+    /// or the last <see cref="IsAuthenticatedAsync"/> found it.
+    /// </summary>
+    bool IsAuthenticated { get; }
+
+    /// <summary>
     /// Checks if the user is currently authenticated with a valid access token.
     /// </summary>
     /// <returns>True if authenticated, false otherwise.</returns>

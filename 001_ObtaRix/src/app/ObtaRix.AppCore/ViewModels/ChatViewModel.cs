@@ -22,14 +22,14 @@ public partial class ChatViewModel : ObservableObject
     private readonly ILogger<ChatViewModel> _logger;
 
     private CancellationTokenSource? _currentTaskCancellation;
-    private TaskHistory? _currentTaskHistory;
+    private HistoryTask? _currentTaskHistory;
 
     [ObservableProperty]
     private ObservableCollection<ChatMessageViewModel> _chatHistory = new();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasActivePlan))]
-    private ObservableCollection<PlanStepViewModel>? _planSteps;
+    private ObservableCollection<PlanStep>? _planSteps;
 
     [ObservableProperty]
     private int _currentPlanStepNumber;

@@ -74,7 +74,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     // Plan step properties
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasActivePlan))]
-    private ObservableCollection<PlanStepViewModel>? _planSteps;
+    private ObservableCollection<PlanStep>? _planSteps;
 
     public bool HasActivePlan => PlanSteps?.Count > 0;
 
@@ -90,12 +90,15 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(CanUndo))]
     [NotifyPropertyChangedFor(nameof(CanViewChanges))]
     [NotifyPropertyChangedFor(nameof(PendingChanges))]
-    private SnapshotState? _snapshotState;
+    private SnapshotState _snapshotState;
 
-    public bool HasActiveSnapshot => SnapshotState?.IsActive == true;
-    public bool CanUndo => SnapshotState?.CanUndo == true;
-    public bool CanViewChanges => SnapshotState?.IsActive == true;
-    public int PendingChanges => SnapshotState?.PendingChanges ?? 0;
+    public bool HasActiveSnapshot => SnapshotState is not SnapshotState.None;
+    public bool CanUndo => SnapshotState is SnapshotState.Active or SnapshotState.HasChanges;
+    public bool CanViewChanges => SnapshotState is SnapshotState.HasChanges && PendingChanges > 0;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanViewChanges))]
+    private int _pendingChanges;
 
     // Selected files for chat context
     public ObservableCollection<FileTreeItem> SelectedFiles { get; } = new();
@@ -181,7 +184,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
         try
         {
-            var result = await _scriptingTools.RunScriptAsync(ScriptContent);
+            var result = await _scriptingTools.RunScriptAsync(ScriptContent, FolderPath ?? string.Empty);
             if (result.Success)
             {
                 ScriptOutput = result.Result?.ToString() ?? "(no output)";
