@@ -436,9 +436,6 @@ public class SnapshotService : ISnapshotService
                 var addedPaths = diff.Added.Select(c => c.Path).ToList();
                 var filesRestored = diff.Modified.Count() + diff.Deleted.Count() + diff.Renamed.Count();
 
-                // Reset the index and working tree to the snapshot's committed state.
-                repo.Reset(ResetMode.Hard);
-
                 // Delete files the LLM added that weren't in the snapshot
                 foreach (var relativePath in addedPaths)
                 {
@@ -457,6 +454,9 @@ public class SnapshotService : ISnapshotService
                         _logger.LogWarning(deleteEx, "Failed to delete added file {FullPath}", fullPath);
                     }
                 }
+
+                // Reset the index and working tree to the snapshot's committed state.
+                repo.Reset(ResetMode.Hard);
 
                 // Clean up empty directories left behind
                 CleanupEmptyDirectories(folderPath);
