@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using DotNetIsolator;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaRix.AppCore;
 using ObtaRix.AppCore.Models;
@@ -11,7 +14,7 @@ namespace ObtaRix.Tests;
 
 /// <summary>
 /// What the tests share: LocalApplicationData in a temporary folder, the Deno binary from npm,
-/// and the services composed as the program composes them.
+/// the stand-in browser first on PATH, the stand-in backend server, and the services composed as the program composes them.
 /// </summary>
 internal static class TestEnvironment
 {
@@ -20,6 +23,39 @@ internal static class TestEnvironment
     {
         // On Linux LocalApplicationData follows XDG_DATA_HOME
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", CreateFolder());
+        Environment.SetEnvironmentVariable("PATH", $"{Path.Combine(RepositoryRoot, "stubs", "browser")}:{Environment.GetEnvironmentVariable("PATH")}");
+    }
+
+    private static string RepositoryRoot
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir!.FullName, "ObtaRix.slnx")))
+            {
+                dir = dir.Parent;
+            }
+            return dir.FullName;
+        }
+    }
+
+    /// <summary>
+    /// Starts the stand-in backend server on a free loopback port and answers it with AuthOptions pointing at it.
+    /// </summary>
+    public static async Task<(WebApplication Server, AuthOptions Options)> StartBackendAsync(params string[] settings)
+    {
+        var server = ObtaRix.BackendServer.BackendServer.Create(new[] { "--urls", "http://127.0.0.1:0" }.Concat(settings).ToArray());
+        await server.StartAsync();
+        return (server, new AuthOptions { BaseUrl = server.Urls.First(), CallbackPort = FreePort() });
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -63,15 +99,16 @@ internal static class TestEnvironment
     public static ServiceProvider BuildServices(
         Func<SnapshotMode>? snapshotMode = null,
         AuthOptions? authOptions = null,
-        TestDialogService? dialogs = null)
+        TestDialogService? dialogs = null,
+        HttpClient? httpClient = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddSingleton(new HttpClient());
+        services.AddSingleton(httpClient ?? new HttpClient());
         services.AddSingleton(authOptions ?? new AuthOptions());
         services.AddSingleton<IUIDispatcher, TestDispatcher>();
         services.AddSingleton<IDialogService>(dialogs ?? new TestDialogService());
-        services.AddSingleton<IDiagnosticsService, TestDiagnosticsService>();
+        services.AddSingleton<IDiagnosticsService>(new TestDiagnosticsService());
         services.AddCoreServices(snapshotMode ?? (() => SnapshotMode.Never));
         services.AddSingleton(_ => new DenoScriptEngine(DenoPath));
         return services.BuildServiceProvider();

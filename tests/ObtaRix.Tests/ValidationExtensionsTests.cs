@@ -11,7 +11,7 @@ public class ValidationExtensionsTests
         string? missing = null;
 
         Assert.Equal("value", present.ThrowIfNull());
-        Assert.Equal("value", await Task.FromResult(present).ThrowIfNull());
+        Assert.Equal("value", await Task.FromResult<string?>(present).ThrowIfNull());
         Assert.Equal("folder", Assert.Throws<ArgumentNullException>(() => missing.ThrowIfNull("folder")).ParamName);
         Assert.Equal("result", (await Assert.ThrowsAsync<ArgumentNullException>(() => Task.FromResult(missing).ThrowIfNull("result"))).ParamName);
     }
