@@ -100,7 +100,8 @@ internal static class TestEnvironment
         Func<SnapshotMode>? snapshotMode = null,
         AuthOptions? authOptions = null,
         TestDialogService? dialogs = null,
-        HttpClient? httpClient = null)
+        HttpClient? httpClient = null,
+        Action<IServiceCollection>? configure = null)
     {
         var services = new ServiceCollection();
         services.AddLogging();
@@ -111,6 +112,7 @@ internal static class TestEnvironment
         services.AddSingleton<IDiagnosticsService>(new TestDiagnosticsService());
         services.AddCoreServices(snapshotMode ?? (() => SnapshotMode.Never));
         services.AddSingleton(_ => new DenoScriptEngine(DenoPath));
+        configure?.Invoke(services);
         return services.BuildServiceProvider();
     }
 }

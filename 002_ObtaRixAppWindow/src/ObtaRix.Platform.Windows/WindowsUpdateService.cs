@@ -2,6 +2,8 @@ using Microsoft.Extensions.Logging;
 using ObtaRix.AppCore.Services;
 using Velopack;
 using Velopack.Sources;
+using UpdateInfo = ObtaRix.AppCore.Services.UpdateInfo;
+using UpdateOptions = ObtaRix.AppCore.Services.UpdateOptions;
 
 namespace ObtaRix.AppWindow.Services;
 
@@ -10,7 +12,7 @@ namespace ObtaRix.AppWindow.Services;
 /// Checks for updates from the configured web feed, downloads them,
 /// and applies them + restarts on demand.
 ///
-/// Offline-safe: all update checks fail gracefully with UpdateStatus.Failed.
+/// Offline-safe: all update checks fail gracefully with UpdateStatus.Error.
 /// When updates are not configured (URL missing / unreachable),
 /// IsSupported returns true but check fails silently.
 /// </summary>
@@ -105,7 +107,7 @@ class WindowsUpdateService : IUpdateService
                 "Update check failed. URL: {UpdateUrl}, CurrentVersion: {CurrentVersion}",
                 _updateUrl, CurrentVersion);
             _diagnosticsService.ReportException(ex);
-            StatusChanged?.Invoke(this, UpdateStatus.Failed);
+            StatusChanged?.Invoke(this, UpdateStatus.Error);
             return null;
         }
     }
@@ -148,7 +150,7 @@ class WindowsUpdateService : IUpdateService
                 "Update download failed for v{Version}. Size: {SizeBytes} bytes",
                 updateInfo.Version, updateInfo.Size);
             _diagnosticsService.ReportException(ex);
-            StatusChanged?.Invoke(this, UpdateStatus.Failed);
+            StatusChanged?.Invoke(this, UpdateStatus.Error);
             return false;
         }
     }
@@ -178,7 +180,7 @@ class WindowsUpdateService : IUpdateService
                 "Failed to apply update v{Version}. Current version: v{CurrentVersion}",
                 updateInfo.Version, CurrentVersion);
             _diagnosticsService.ReportException(ex);
-            StatusChanged?.Invoke(this, UpdateStatus.Failed);
+            StatusChanged?.Invoke(this, UpdateStatus.Error);
         }
     }
 }

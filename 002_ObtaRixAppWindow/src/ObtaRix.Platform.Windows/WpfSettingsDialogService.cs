@@ -1,3 +1,4 @@
+using ObtaRix.AppCore.Services;
 using ObtaRix.AppWindow.ViewModels;
 
 namespace ObtaRix.AppWindow.Services;
@@ -8,9 +9,16 @@ namespace ObtaRix.AppWindow.Services;
 /// </summary>
 public class WpfSettingsDialogService : ISettingsDialogService
 {
+    private readonly IDiagnosticsService _diagnosticsService;
+
+    public WpfSettingsDialogService(IDiagnosticsService diagnosticsService)
+    {
+        _diagnosticsService = diagnosticsService;
+    }
+
     public void ShowSettings(UpdateViewModel updateViewModel)
     {
-        var settingsViewModel = new SettingsViewModel(updateViewModel);
+        var settingsViewModel = new SettingsViewModel(updateViewModel, _diagnosticsService);
         var window = new SettingsWindow(settingsViewModel)
         {
             Owner = System.Windows.Application.Current.MainWindow
