@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Logging;
 using ObtaRix.AppCore.Models;
 using ObtaRix.AppCore.Services;
 using ObtaRix.AppCore.Services.Implementation;
@@ -25,7 +24,6 @@ public partial class MainViewModel : ObservableObject
     private readonly IChatService _chatService;
     private readonly IAuthenticationService _authService;
     private readonly ISettingsDialogService _settingsDialogService;
-    private readonly ILogger<MainViewModel> _logger;
     private CancellationTokenSource? _sendCancellation;
     private ChatSession? _observedSession;
 
@@ -36,13 +34,11 @@ public partial class MainViewModel : ObservableObject
         IDialogService dialogService,
         ITaskHistoryService taskHistoryService,
         IUpdateService updateService,
-        ISettingsDialogService settingsDialogService,
-        ILogger<MainViewModel> logger)
+        ISettingsDialogService settingsDialogService)
     {
         _chatService = chatService;
         _authService = authService;
         _settingsDialogService = settingsDialogService;
-        _logger = logger;
 
         Snapshot = new SnapshotViewModel(snapshotService, dialogService, () => Session!);
         TaskHistory = new TaskHistoryViewModel(
@@ -145,15 +141,7 @@ public partial class MainViewModel : ObservableObject
         tab.Session.SelectedFiles = tab.SelectedFiles;
 
         _sendCancellation = new CancellationTokenSource();
-        try
-        {
-            await _chatService.SendMessageAsync(tab.Session, message, _sendCancellation.Token);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Sending the message failed");
-            tab.Session.ErrorMessage = ex.Message;
-        }
+        await _chatService.SendMessageAsync(tab.Session, message, _sendCancellation.Token);
         TaskHistory.Refresh();
     }
 
@@ -184,7 +172,6 @@ public partial class MainViewModel : ObservableObject
         {
             SelectedTab.FolderPath = folderPath;
         }
-        SendMessageCommand.NotifyCanExecuteChanged();
         TaskHistory.Refresh();
     }
 
