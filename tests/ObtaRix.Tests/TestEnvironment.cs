@@ -75,23 +75,10 @@ internal static class TestEnvironment
     }
 
     /// <summary>The Deno binary that npm installed under tests/node_modules.</summary>
-    public static string DenoPath { get; } = FindDeno();
-
-    private static string FindDeno()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "node_modules", "@deno")))
-        {
-            dir = dir.Parent;
-        }
-        if (dir == null)
-        {
-            throw new InvalidOperationException("Deno not found: run npm ci in tests/");
-        }
-        return Directory.GetDirectories(Path.Combine(dir.FullName, "node_modules", "@deno"))
+    public static string DenoPath { get; } =
+        Directory.GetDirectories(Path.Combine(RepositoryRoot, "tests", "node_modules", "@deno"))
             .Select(d => Path.Combine(d, "deno"))
             .First(File.Exists);
-    }
 
     /// <summary>
     /// Composes the services as the program does: AddCoreServices plus what the program provides.
