@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ObtaRix.AppCore.Models;
 using ObtaRix.AppCore.ViewModels;
 
 namespace ObtaRix.Tests;
@@ -62,5 +63,23 @@ public class MainWindowViewModelTests
 
         _viewModel.LoadScript("absent.js");
         Assert.Equal("Script file not found: absent.js", _viewModel.ErrorMessage);
+    }
+
+    [Fact]
+    public void SnapshotState_IsReadAsTheChatSessionReadsIt()
+    {
+        Assert.False(_viewModel.HasActiveSnapshot || _viewModel.CanUndo);
+
+        _viewModel.SnapshotState = SnapshotState.Active;
+        Assert.True(_viewModel.HasActiveSnapshot && _viewModel.CanUndo);
+        Assert.False(_viewModel.CanViewChanges);
+
+        _viewModel.SnapshotState = SnapshotState.HasChanges;
+        _viewModel.PendingChanges = 2;
+        Assert.True(_viewModel.CanViewChanges);
+
+        _viewModel.SnapshotState = SnapshotState.ErrorWithSnapshot;
+        Assert.True(_viewModel.HasActiveSnapshot);
+        Assert.False(_viewModel.CanUndo || _viewModel.CanViewChanges);
     }
 }
