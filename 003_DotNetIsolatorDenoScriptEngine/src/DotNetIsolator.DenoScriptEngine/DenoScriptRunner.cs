@@ -355,6 +355,7 @@ public class DenoScriptRunner
                 };
             }
 
+            process.WaitForExit();
             var stdout = stdoutBuilder.ToString();
             var stderr = stderrBuilder.ToString();
 
