@@ -74,9 +74,9 @@ internal static class TestEnvironment
         return folder;
     }
 
-    /// <summary>The Deno binary that npm installed under tests/node_modules.</summary>
+    /// <summary>The Deno binary that npm installed under node_modules.</summary>
     public static string DenoPath { get; } =
-        Directory.GetDirectories(Path.Combine(RepositoryRoot, "tests", "node_modules", "@deno"))
+        Directory.GetDirectories(Path.Combine(RepositoryRoot, "node_modules", "@deno"))
             .Select(d => Path.Combine(d, "deno"))
             .First(File.Exists);
 
