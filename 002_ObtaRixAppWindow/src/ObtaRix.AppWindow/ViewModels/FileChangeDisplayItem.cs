@@ -24,11 +24,6 @@ public class FileChangeDisplayItem
     public string FileName => Path.GetFileName(Change.FilePath);
 
     /// <summary>
-    /// Gets the file's path relative to the folder.
-    /// </summary>
-    public string FilePath => Change.FilePath;
-
-    /// <summary>
     /// Gets how the file changed.
     /// </summary>
     public FileChangeType ChangeType => Change.ChangeType;
