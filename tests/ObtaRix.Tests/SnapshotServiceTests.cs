@@ -43,7 +43,7 @@ public class SnapshotServiceTests
         var result = await _service.CreateSnapshotAsync(_folder, "session1", "rename files");
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(3, result.FilesTracked);
-        Assert.True(Directory.Exists(Path.Combine(WorkspaceOf(_folder), "snapshots", "session1", ".git")));
+        Assert.True(Directory.Exists(Path.Combine(WorkspaceOf(_folder), "snapshots", result.SnapshotId!, ".git")));
 
         var info = _service.GetSnapshotInfo(result.SnapshotId)!;
         Assert.Equal(("session1", _folder, "rename files"), (info.SessionId, info.FolderPath, info.Description));
@@ -103,6 +103,24 @@ public class SnapshotServiceTests
         Assert.False(Directory.Exists(WorkspaceOf(_folder)));
 
         Assert.Equal("Snapshot not found", (await _service.UndoToSnapshotAsync(snapshot.SnapshotId)).ErrorMessage);
+    }
+
+    [Fact]
+    public async Task TwoSnapshotsOfOneSession_KeepTheirOwnState()
+    {
+        var a = Path.Combine(_folder, "a.txt");
+        var first = await _service.CreateSnapshotAsync(_folder, "s", "first");
+        File.WriteAllText(a, "line one\nline two\n");
+        var second = await _service.CreateSnapshotAsync(_folder, "s", "second");
+        File.WriteAllText(a, "third\n");
+
+        Assert.Contains("-line two", Assert.Single(await _service.GetChangesAsync(second.SnapshotId)).ContentDiff);
+        await _service.DiscardSnapshotAsync(second.SnapshotId);
+        Assert.DoesNotContain("line two", Assert.Single(await _service.GetChangesAsync(first.SnapshotId)).ContentDiff);
+
+        var undo = await _service.UndoToSnapshotAsync(first.SnapshotId);
+        Assert.True(undo.Success, undo.ErrorMessage);
+        Assert.Equal("line one\n", File.ReadAllText(a));
     }
 
     [Fact]
@@ -172,7 +190,7 @@ public class SnapshotServiceTests
         var old = await _service.CreateSnapshotAsync(_folder, "old", "d");
         var recentFolder = TestEnvironment.CreateFolder(("r.txt", "r"));
         var recent = await _service.CreateSnapshotAsync(recentFolder, "recent", "d");
-        Directory.SetLastWriteTimeUtc(Path.Combine(WorkspaceOf(_folder), "snapshots", "old"), DateTime.UtcNow.AddHours(-3));
+        Directory.SetLastWriteTimeUtc(Path.Combine(WorkspaceOf(_folder), "snapshots", old.SnapshotId!), DateTime.UtcNow.AddHours(-3));
         var staleLockFolder = TestEnvironment.CreateFolder();
         WriteLockOfAGoneProcess(staleLockFolder);
 
@@ -182,6 +200,6 @@ public class SnapshotServiceTests
         Assert.Null(_service.GetSnapshotInfo(old.SnapshotId));
         Assert.False(Directory.Exists(WorkspaceOf(staleLockFolder)));
         Assert.NotNull(_service.GetSnapshotInfo(recent.SnapshotId));
-        Assert.True(Directory.Exists(Path.Combine(WorkspaceOf(recentFolder), "snapshots", "recent")));
+        Assert.True(Directory.Exists(Path.Combine(WorkspaceOf(recentFolder), "snapshots", recent.SnapshotId!)));
     }
 }

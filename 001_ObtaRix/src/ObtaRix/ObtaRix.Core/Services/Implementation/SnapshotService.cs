@@ -19,7 +19,7 @@ public class SnapshotService : ISnapshotService
     public string InstanceId { get; } = Guid.NewGuid().ToString("N")[..8];
 
     // State folders are stored in the app's local data directory (not in the target project)
-    // Workspace folder structure: workspaces/{Hash}/snapshots/{SessionId}/, workspaces/{Hash}/locks/{InstanceId}.lock
+    // Workspace folder structure: workspaces/{Hash}/snapshots/{SnapshotId}/, workspaces/{Hash}/locks/{InstanceId}.lock
     private const string SnapshotsFolderName = "snapshots";
     private const string LocksFolderName = "locks";
 
@@ -229,7 +229,8 @@ public class SnapshotService : ISnapshotService
             {
                 ct.ThrowIfCancellationRequested();
 
-                var snapshotDir = GetSnapshotDirectory(folderPath, sessionId);
+                var snapshotId = $"{sessionId}_{DateTime.UtcNow:yyyyMMddHHmmssfff}";
+                var snapshotDir = GetSnapshotDirectory(folderPath, snapshotId);
 
                 // Create the directory and init git
                 Directory.CreateDirectory(snapshotDir);
@@ -252,7 +253,6 @@ public class SnapshotService : ISnapshotService
                 var author = new Signature("ObtaRix", "obtarix@local", DateTimeOffset.Now);
                 repo.Commit($"Snapshot: {description}", author, author);
 
-                var snapshotId = $"{sessionId}_{DateTime.UtcNow:yyyyMMddHHmmss}";
                 var info = new SnapshotInfo(
                     snapshotId,
                     sessionId,
@@ -289,7 +289,7 @@ public class SnapshotService : ISnapshotService
             return Array.Empty<FileChange>();
         }
 
-        var snapshotDir = GetSnapshotDirectory(snapshotInfo.FolderPath, snapshotInfo.SessionId);
+        var snapshotDir = GetSnapshotDirectory(snapshotInfo.FolderPath, snapshotInfo.SnapshotId);
         if (!Directory.Exists(snapshotDir))
         {
             return Array.Empty<FileChange>();
@@ -404,7 +404,7 @@ public class SnapshotService : ISnapshotService
             return new UndoResult(false, "Snapshot not found", 0, 0);
         }
 
-        var snapshotDir = GetSnapshotDirectory(snapshotInfo.FolderPath, snapshotInfo.SessionId);
+        var snapshotDir = GetSnapshotDirectory(snapshotInfo.FolderPath, snapshotInfo.SnapshotId);
         if (!Directory.Exists(snapshotDir))
         {
             return new UndoResult(false, "Snapshot directory not found", 0, 0);
@@ -490,7 +490,7 @@ public class SnapshotService : ISnapshotService
     {
         if (_activeSnapshots.TryRemove(snapshotId, out var info))
         {
-            var snapshotDir = GetSnapshotDirectory(info.FolderPath, info.SessionId);
+            var snapshotDir = GetSnapshotDirectory(info.FolderPath, info.SnapshotId);
             if (Directory.Exists(snapshotDir))
             {
                 try
@@ -634,12 +634,12 @@ public class SnapshotService : ISnapshotService
     }
 
     // --- Snapshot storage helpers ---
-    // Snapshots are stored outside the project in: %LOCALAPPDATA%/ObtaRix/workspaces/{Hash}/snapshots/{SessionId}/.git
+    // Snapshots are stored outside the project in: %LOCALAPPDATA%/ObtaRix/workspaces/{Hash}/snapshots/{SnapshotId}/.git
 
-    private static string GetSnapshotDirectory(string folderPath, string sessionId)
+    private static string GetSnapshotDirectory(string folderPath, string snapshotId)
     {
         var workspaceDir = GetWorkspaceDirectory(folderPath);
-        return Path.Combine(workspaceDir, SnapshotsFolderName, sessionId);
+        return Path.Combine(workspaceDir, SnapshotsFolderName, snapshotId);
     }
 
     private static string GetWorkspaceDirectory(string folderPath)
