@@ -98,6 +98,37 @@ public class MainViewModelTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Stop_CancelsOnlyTheSelectedTabsTask()
+    {
+        var asked = new SemaphoreSlim(0);
+        Chat.QuestionAsked += (_, _) => asked.Release();
+        async Task<Task> StartAskingAsync(string folder)
+        {
+            _viewModel.OnNavigated(folder);
+            _viewModel.CurrentMessage = $"Which naming?\n{AskStyle}";
+            var running = _viewModel.SendMessageCommand.ExecuteAsync(null); // as the task history's "Run again" does
+            Assert.True(await asked.WaitAsync(TimeSpan.FromSeconds(30)));
+            return running;
+        }
+
+        var first = _viewModel.SelectedTab!;
+        var firstTask = await StartAskingAsync(_folder);
+        _viewModel.TabBar.AddTabCommand.Execute(null);
+        var second = _viewModel.SelectedTab!;
+        var secondTask = await StartAskingAsync(TestEnvironment.CreateFolder(("c.txt", "gamma")));
+
+        _viewModel.TabBar.SelectTabCommand.Execute(first);
+        _viewModel.StopCommand.Execute(null);
+        await firstTask.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("Stopped.", first.Session.Messages[^1].Content);
+        Assert.True(second.Session.IsBusy);
+
+        _viewModel.TabBar.SelectTabCommand.Execute(second);
+        _viewModel.StopCommand.Execute(null);
+        await secondTask.WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
     public async Task AnswerQuestion_ResumesTheTaskWhileThePlanIsShown()
     {
         _viewModel.OnNavigated(_folder);

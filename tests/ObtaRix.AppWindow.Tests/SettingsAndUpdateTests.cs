@@ -56,8 +56,11 @@ public class UpdateViewModelTests
     public async Task AvailableUpdate_DownloadsWithProgressThenRestarts()
     {
         _service.Available = new UpdateInfo { Version = "2.0.0" };
+        var canDownload = false;
+        _update.DownloadCommand.CanExecuteChanged += (_, _) => canDownload = _update.DownloadCommand.CanExecute(null);
 
         await _update.CheckForUpdatesCommand.ExecuteAsync(null);
+        Assert.True(canDownload); // the button is told once the found update is stored
         Assert.Equal((UpdateStatus.UpdateAvailable, "2.0.0", true), (_update.Status!.Value, _update.AvailableVersion, _update.IsBarVisible));
         Assert.False(_update.RestartCommand.CanExecute(null));
 

@@ -18,6 +18,7 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
     private readonly ILogger? _logger;
     private ExplorerBrowser? _explorerBrowser;
     private WfHost? _windowsFormsHost;
+    private string? _folderPath;
 
     public event EventHandler<string>? Navigated;
     public event EventHandler<IReadOnlyList<string>>? SelectionChanged;
@@ -125,7 +126,8 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
     public void Search(string searchText)
     {
         if (_explorerBrowser == null) return;
-        var currentPath = GetCurrentPath();
+        // In the search view the current location is no folder: search the folder last shown
+        var currentPath = GetCurrentPath() ?? _folderPath;
         if (currentPath == null) return;
 
         try
@@ -189,6 +191,7 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
         var path = e.NewLocation?.ParsingName;
         if (!string.IsNullOrEmpty(path) && System.IO.Directory.Exists(path))
         {
+            _folderPath = path;
             Dispatcher.Invoke(() =>
             {
                 Navigated?.Invoke(this, path);

@@ -24,7 +24,7 @@ public partial class MainViewModel : ObservableObject
     private readonly IChatService _chatService;
     private readonly IAuthenticationService _authService;
     private readonly ISettingsDialogService _settingsDialogService;
-    private CancellationTokenSource? _sendCancellation;
+    private readonly Dictionary<ChatSession, CancellationTokenSource> _sendCancellations = new();
     private ChatSession? _observedSession;
 
     public MainViewModel(
@@ -140,15 +140,22 @@ public partial class MainViewModel : ObservableObject
         CurrentMessage = string.Empty;
         tab.Session.SelectedFiles = tab.SelectedFiles;
 
-        _sendCancellation = new CancellationTokenSource();
-        await _chatService.SendMessageAsync(tab.Session, message, _sendCancellation.Token);
+        var cancellation = _sendCancellations[tab.Session] = new CancellationTokenSource();
+        await _chatService.SendMessageAsync(tab.Session, message, cancellation.Token);
+        _sendCancellations.Remove(tab.Session);
         TaskHistory.Refresh();
     }
 
     private bool CanSendMessage() => !IsBusy && !string.IsNullOrWhiteSpace(CurrentMessage) && Session?.HasFolder == true;
 
     [RelayCommand(CanExecute = nameof(IsBusy))]
-    private void Stop() => _sendCancellation?.Cancel();
+    private void Stop()
+    {
+        if (Session != null && _sendCancellations.TryGetValue(Session, out var cancellation))
+        {
+            cancellation.Cancel();
+        }
+    }
 
     [RelayCommand]
     private void AnswerQuestion(string answer) => Session?.RespondToQuestion(answer);

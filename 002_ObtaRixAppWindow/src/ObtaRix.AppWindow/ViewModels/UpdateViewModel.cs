@@ -53,6 +53,7 @@ public partial class UpdateViewModel : ObservableObject
     {
         _updateInfo = await _updateService.CheckForUpdatesAsync();
         OnPropertyChanged(nameof(AvailableVersion));
+        DownloadCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand(CanExecute = nameof(CanDownload))]
