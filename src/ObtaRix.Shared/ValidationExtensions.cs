@@ -11,14 +11,12 @@ public static class ValidationExtensions
     [return: System.Diagnostics.CodeAnalysis.NotNull]
     public static async Task<T> ThrowIfNull<T>([System.Diagnostics.CodeAnalysis.NotNull] this Task<T?> v)
     {
-        var retrn = await v;
-        return retrn ?? throw new ArgumentNullException(nameof(v));
+        return await v ?? throw new ArgumentNullException(nameof(v));
     }
 
     [return: System.Diagnostics.CodeAnalysis.NotNull]
     public static async Task<T> ThrowIfNull<T>([System.Diagnostics.CodeAnalysis.NotNull] this Task<T?> v, string errorMessage)
     {
-        var retrn = await v;
-        return retrn ?? throw new ArgumentNullException(errorMessage);
+        return await v ?? throw new ArgumentNullException(errorMessage);
     }
 }

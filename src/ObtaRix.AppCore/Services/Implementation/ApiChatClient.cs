@@ -94,9 +94,9 @@ public class ApiChatClient : IChatClient
             Usage = result.Usage != null 
                 ? new UsageDetails 
                 { 
-                    InputTokenCount = (long)result.Usage.InputTokens,
-                    OutputTokenCount = (long)result.Usage.OutputTokens,
-                    TotalTokenCount = (long)result.Usage.TotalTokens
+                    InputTokenCount = result.Usage.InputTokens,
+                    OutputTokenCount = result.Usage.OutputTokens,
+                    TotalTokenCount = result.Usage.TotalTokens
                 }
                 : null
         };

@@ -32,14 +32,12 @@ public class DirectoryTools
                 FileCount = Directory.GetFiles(d).Length
             }).ToList();
 
-            var result = System.Text.Json.JsonSerializer.Serialize(new
+            return System.Text.Json.JsonSerializer.Serialize(new
             {
                 WorkingFolder,
                 TotalDirectories = results.Count,
                 Directories = results
             }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-
-            return result;
         }
         catch (Exception ex)
         {

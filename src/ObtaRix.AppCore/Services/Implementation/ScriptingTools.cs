@@ -127,7 +127,7 @@ function log(message) {{
             if (!result.Success)
             {
                 _lastError = result.StandardError;
-                return $"ERROR";
+                return "ERROR";
             }
             
             _logger.LogInformation("Script execution completed successfully");
@@ -141,7 +141,7 @@ function log(message) {{
             {
                 _lastError += $" | Inner: {ex.InnerException.Message}";
             }
-            return $"ERROR";
+            return "ERROR";
         }
     }
 

@@ -386,7 +386,7 @@ public class SnapshotService : ISnapshotService
                     changes.Count,
                     snapshotId);
 
-                return (IReadOnlyList<FileChange>)changes;
+                return changes;
             });
         }
         catch (Exception ex)

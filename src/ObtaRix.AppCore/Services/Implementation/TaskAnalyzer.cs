@@ -330,7 +330,7 @@ public class TaskAnalyzer
         }
 
         var context = new StringBuilder();
-        context.AppendLine($"CONTEXT: The user has the following files SELECTED in the workspace:");
+        context.AppendLine("CONTEXT: The user has the following files SELECTED in the workspace:");
         context.AppendLine();
 
         // Show full paths for small selections, names only for large ones

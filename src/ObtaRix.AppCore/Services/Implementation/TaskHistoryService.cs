@@ -172,7 +172,6 @@ public class TaskHistoryService : ITaskHistoryService
     private static string Normalize(string s) => s.Trim().ToLowerInvariant();
     private static string NormalizePath(string path)
     {
-        var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        return full;
+        return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 }
