@@ -3,13 +3,13 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Forms.Integration;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.WindowsAPICodePack.Controls;
 using Microsoft.WindowsAPICodePack.Controls.WindowsForms;
 using Microsoft.WindowsAPICodePack.Shell;
 using WinForms = System.Windows.Forms;
-using WfHost = System.Windows.Forms.Integration.WindowsFormsHost;
 
 namespace ObtaRix.AppWindow.Controls;
 
@@ -17,7 +17,7 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
 {
     private readonly ILogger? _logger;
     private ExplorerBrowser? _explorerBrowser;
-    private WfHost? _windowsFormsHost;
+    private WindowsFormsHost? _windowsFormsHost;
     private string? _folderPath;
 
     public event EventHandler<string>? Navigated;
@@ -42,7 +42,7 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
     {
         if (_explorerBrowser != null) return;
 
-        _windowsFormsHost = new WfHost();
+        _windowsFormsHost = new WindowsFormsHost();
         _explorerBrowser = new ExplorerBrowser();
         _explorerBrowser.NavigationComplete += ExplorerBrowser_NavigationComplete;
         _explorerBrowser.SelectionChanged += ExplorerBrowser_SelectionChanged;

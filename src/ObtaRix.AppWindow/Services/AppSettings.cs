@@ -5,7 +5,7 @@ namespace ObtaRix.AppWindow.Services;
 
 /// <summary>
 /// Persists simple application settings (theme choice, snapshot mode, diagnostics opt-in) to
-/// %LOCALAPPDATA%\SideDoc\settings.json.
+/// %LOCALAPPDATA%\ObtaRix\settings.json.
 /// </summary>
 static class AppSettings
 {

@@ -519,7 +519,7 @@ public class ChatService : IChatService
                     return false;
                 }
 
-                // For CouldHelp tasks, ask user
+                // For Ask tasks, ask user
                 return await _currentAskUserTools!.AskQuestionAsync(
                     "This task might modify existing files. Do you want to create a safety snapshot first?",
                     new[] { "Yes, create snapshot", "No, skip snapshot" }) == "Yes, create snapshot";

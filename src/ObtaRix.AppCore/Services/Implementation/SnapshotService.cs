@@ -549,29 +549,29 @@ public class SnapshotService : ISnapshotService
                 var snapshotsDir = Path.Combine(workspaceDir, SnapshotsFolderName);
                 if (Directory.Exists(snapshotsDir))
                 {
-                    foreach (var sessionDir in Directory.GetDirectories(snapshotsDir))
+                    foreach (var snapshotDir in Directory.GetDirectories(snapshotsDir))
                     {
                         try
                         {
-                            var dirInfo = new DirectoryInfo(sessionDir);
+                            var dirInfo = new DirectoryInfo(snapshotDir);
                             if (dirInfo.LastWriteTimeUtc < snapshotCutoff)
                             {
-                                var sessionId = Path.GetFileName(sessionDir);
+                                var snapshotId = Path.GetFileName(snapshotDir);
                                 // Remove from active snapshots
-                                foreach (var key in _activeSnapshots.Keys.Where(k => k.StartsWith(sessionId)).ToList())
+                                foreach (var key in _activeSnapshots.Keys.Where(k => k.StartsWith(snapshotId)).ToList())
                                 {
                                     _activeSnapshots.TryRemove(key, out _);
                                 }
 
-                                ForceDeleteDirectory(sessionDir);
+                                ForceDeleteDirectory(snapshotDir);
                                 _logger.LogInformation(
-                                    "Cleaned up old snapshot: {SessionDir}",
-                                    sessionDir);
+                                    "Cleaned up old snapshot: {SnapshotDir}",
+                                    snapshotDir);
                             }
                         }
                         catch (Exception ex)
                         {
-                            _logger.LogWarning(ex, "Failed to cleanup snapshot {SessionDir}", sessionDir);
+                            _logger.LogWarning(ex, "Failed to cleanup snapshot {SnapshotDir}", snapshotDir);
                         }
                     }
 
