@@ -132,5 +132,7 @@ public class AuthenticationTests : IAsyncLifetime
         Assert.False(await Auth.IsAuthenticatedAsync());
         Assert.Null(await Auth.GetUserInfoAsync());
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await RefreshAtServerAsync(refreshToken)).StatusCode);
+        // The revoked token is not left on the shared client for later requests
+        Assert.Null(_services.GetRequiredService<HttpClient>().DefaultRequestHeaders.Authorization);
     }
 }

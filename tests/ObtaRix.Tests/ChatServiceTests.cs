@@ -1,7 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using ObtaRix.AppCore.Models;
 using ObtaRix.AppCore.Services;
 using ObtaRix.AppCore.Services.Implementation;
@@ -288,6 +290,18 @@ public class ChatServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TaskAnalysis_WithAFieldOfAnotherType_FallsBackToTheDefaults()
+    {
+        var answer = _services.GetRequiredService<IChatClient>().AsBuilder()
+            .Use((_, _, _, _) => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, """{"title": "Rename", "requires_plan": "true"}"""))), null)
+            .Build();
+
+        var analysis = await new TaskAnalyzer(answer, NullLogger<TaskAnalyzer>.Instance).AnalyzeAsync("Rename the files");
+
+        Assert.Equal((null, false, SnapshotNeed.Required), (analysis.Title, analysis.IsTaskClear, analysis.SnapshotNeed));
+    }
+
+    [Fact]
     public async Task TaskHistory_RecordsActionableTasksAndReusesSameAndSimilarOnes()
     {
         var other = TestEnvironment.CreateFolder(("z.txt", "z"));
@@ -323,10 +337,19 @@ public class ChatServiceTests : IAsyncLifetime
         reloaded.Load();
         Assert.Equal(History.GetRecentTasks(here, 10), reloaded.GetRecentTasks(here, 10));
 
-        for (var i = 0; i < 97; i++)
+        // The recent tasks are read while the records add and prune
+        var recording = Task.Run(async () =>
         {
-            await History.RecordTaskAsync($"Task number {i}", here);
+            for (var i = 0; i < 97; i++)
+            {
+                await History.RecordTaskAsync($"Task number {i}", here);
+            }
+        });
+        while (!recording.IsCompleted)
+        {
+            History.GetRecentTasks(here, 10);
         }
+        await recording;
         var data = JsonSerializer.Deserialize<TaskHistoryData>(File.ReadAllText(HistoryFile))!;
         Assert.Equal(100, data.Tasks.Count);
         Assert.DoesNotContain(data.Tasks, t => t.Description.StartsWith("Merge"));

@@ -36,10 +36,13 @@ public class FileAndDirectoryToolsTests
     [Fact]
     public void ListFiles_FiltersByPatternSubfoldersAndSelection()
     {
+        File.WriteAllText(Path.Combine(_folder, "sub", "a.txt"), "same name, not selected");
         var (tools, _) = CreateTools("a.txt");
 
         Assert.Equal(new[] { "a.txt" }, Names(Parse(tools.ListFiles(false, false, "*.txt"))));
-        Assert.Equal(new[] { "a.txt", "sub/c.txt", "sub/deeper/d.txt" }, Names(Parse(tools.ListFiles(false, true, "*.txt"))));
+        Assert.Equal(new[] { "a.txt", "sub/a.txt", "sub/c.txt", "sub/deeper/d.txt" }, Names(Parse(tools.ListFiles(false, true, "*.txt"))));
+        Assert.Equal(new[] { "a.txt" }, Names(Parse(tools.ListFiles(true, true, "*"))));
+        Assert.Equal(1, tools.CountFiles(true, true, "*"));
 
         var selected = Parse(tools.ListFiles(true, false, "*"));
         Assert.Equal(new[] { "a.txt" }, Names(selected));
@@ -124,12 +127,17 @@ public class FileAndDirectoryToolsTests
     }
 
     [Fact]
-    public void Tools_WithoutContext_AnswerErrors()
+    public void Tools_WithoutContextOrFolder_AnswerErrors()
     {
         var services = TestEnvironment.BuildServices();
         var files = services.GetRequiredService<FileTools>();
 
         Assert.Contains("No context set", files.ListFiles());
-        Assert.Equal(0, services.GetRequiredService<DirectoryTools>().CountDirectories());
+        Assert.Throws<InvalidOperationException>(() => services.GetRequiredService<DirectoryTools>().CountDirectories());
+
+        // A missing folder, its Windows-style path in the error message
+        files.Context = new ChatContext(Path.Combine(_folder, @"C:\Users\gone"));
+        Assert.StartsWith("Failed to list files", Parse(files.ListFiles()).GetProperty("error").GetString());
+        Assert.Throws<InvalidOperationException>(() => files.CountFiles());
     }
 }

@@ -52,6 +52,9 @@ public class ScriptingToolsTests
         var result = await _tools.ExecuteScript("""
             const safePath = (f) => f;
             let log = (m) => console.error(m);
+            function log(message) {
+                console.error(message);
+            }
             log(Deno.readTextFileSync(safePath('b.txt')));
             """);
         Assert.Equal("SUCCESS", result);

@@ -86,6 +86,7 @@ public class SnapshotServiceTests
     [Fact]
     public async Task Undo_RestoresFilesRemovesAddedOnesAndDiscardsTheSnapshot()
     {
+        Directory.CreateDirectory(Path.Combine(_folder, "empty"));
         var snapshot = await _service.CreateSnapshotAsync(_folder, "s", "d");
         ChangeFolder();
 
@@ -99,6 +100,7 @@ public class SnapshotServiceTests
         Assert.False(File.Exists(Path.Combine(_folder, "image.png")));
         Assert.False(Directory.Exists(Path.Combine(_folder, "new")));
         Assert.True(File.Exists(Path.Combine(_folder, "docs", "keep.md")));
+        Assert.True(Directory.Exists(Path.Combine(_folder, "empty")));
         Assert.Null(_service.GetSnapshotInfo(snapshot.SnapshotId));
         Assert.False(Directory.Exists(WorkspaceOf(_folder)));
 

@@ -178,15 +178,16 @@ public class AuthenticationService : IAuthenticationService
                 var accessToken = await _tokenStorage.GetAccessTokenAsync();
                 if (!string.IsNullOrEmpty(accessToken))
                 {
-                    _httpClient.DefaultRequestHeaders.Authorization =
-                        new AuthenticationHeaderValue("Bearer", accessToken);
-
                     // Try to revoke the token on the server
                     try
                     {
-                        await _httpClient.PostAsJsonAsync(
-                            new Uri(new Uri(_options.BaseUrl), "/api/auth/revoke"),
-                            new RefreshTokenRequest { RefreshToken = refreshToken });
+                        using var request = new HttpRequestMessage(HttpMethod.Post,
+                            new Uri(new Uri(_options.BaseUrl), "/api/auth/revoke"))
+                        {
+                            Content = JsonContent.Create(new RefreshTokenRequest { RefreshToken = refreshToken })
+                        };
+                        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                        await _httpClient.SendAsync(request);
                     }
                     catch
                     {

@@ -62,9 +62,9 @@ public class DirectoryTools
             var searchOption = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             return Directory.GetDirectories(WorkingFolder, "*", searchOption).Length;
         }
-        catch
+        catch (Exception ex)
         {
-            return 0;
+            throw new InvalidOperationException($"Failed to count directories: {ex.Message}", ex);
         }
     }
 }

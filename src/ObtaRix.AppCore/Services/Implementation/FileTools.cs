@@ -46,7 +46,7 @@ public class FileTools
                     Name = includeSubfolders ? relativePath.Replace('\\', '/') : info.Name,
                     Size = info.Length,
                     SizeFormatted = FormatFileSize(info.Length),
-                    IsSelected = SelectedFiles.Contains(info.Name)
+                    IsSelected = SelectedFiles.Contains(relativePath)
                 };
             }).ToList();
 
@@ -64,7 +64,7 @@ public class FileTools
         }
         catch (Exception ex)
         {
-            return $"{{\"error\": \"Failed to list files: {ex.Message}\"}}";
+            return JsonSerializer.Serialize(new { error = $"Failed to list files: {ex.Message}" });
         }
     }
 
@@ -80,7 +80,7 @@ public class FileTools
         }
         catch (Exception ex)
         {
-            return $"{{\"error\": \"Failed to get directory: {ex.Message}\"}}";
+            return JsonSerializer.Serialize(new { error = $"Failed to get directory: {ex.Message}" });
         }
     }
 
@@ -98,14 +98,14 @@ public class FileTools
 
             if (selectedOnly)
             {
-                return allFiles.Count(f => SelectedFiles.Contains(Path.GetFileName(f)));
+                return allFiles.Count(f => SelectedFiles.Contains(Path.GetRelativePath(WorkingFolder, f)));
             }
 
             return allFiles.Length;
         }
-        catch
+        catch (Exception ex)
         {
-            return 0;
+            throw new InvalidOperationException($"Failed to count files: {ex.Message}", ex);
         }
     }
 

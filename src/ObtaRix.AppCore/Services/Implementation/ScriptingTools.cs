@@ -86,7 +86,7 @@ public class ScriptingTools : IDisposable
             // Strip any accidental variable declarations the AI might include
             jsCode = System.Text.RegularExpressions.Regex.Replace(
                 jsCode,
-                @"^\s*(const|let|var|function)\s+(safePath|log|WORKING_DIRECTORY|SELECTED_FILES|_context)\b[^;\n]*;?\s*$",
+                @"^(?<indent>[ \t]*)(const|let|var|function)\s+(safePath|log|WORKING_DIRECTORY|SELECTED_FILES|_context)\b([^\n]*\{[ \t]*\n[\s\S]*?\n\k<indent>\}[^\n]*|[^;\n]*;?)\s*$",
                 "/* (removed: $2 is pre-defined by ObtaRix) */",
                 System.Text.RegularExpressions.RegexOptions.Multiline);
             

@@ -193,7 +193,7 @@ public class SnapshotService : ISnapshotService
     {
         try
         {
-            var process = System.Diagnostics.Process.GetProcessById(processId);
+            using var process = System.Diagnostics.Process.GetProcessById(processId);
             return !process.HasExited;
         }
         catch
@@ -458,8 +458,8 @@ public class SnapshotService : ISnapshotService
                 // Reset the index and working tree to the snapshot's committed state.
                 repo.Reset(ResetMode.Hard);
 
-                // Clean up empty directories left behind
-                CleanupEmptyDirectories(folderPath);
+                // Clean up empty directories left behind by the deleted files
+                CleanupEmptyDirectories(folderPath, addedPaths);
 
                 _logger.LogInformation(
                     "Undo complete: restored {FilesRestored}, deleted {FilesDeleted}",
@@ -756,13 +756,14 @@ public class SnapshotService : ISnapshotService
     }
 
     /// <summary>
-    /// Removes directories (and their children) that contain no files.
+    /// Removes the directories that held removed files once they contain nothing.
     /// Walks bottom-up so nested empty dirs are cleaned in one pass.
     /// </summary>
-    private static void CleanupEmptyDirectories(string rootPath)
+    private static void CleanupEmptyDirectories(string rootPath, IReadOnlyList<string> removedPaths)
     {
         try
         {
+            var removedFullPaths = removedPaths.Select(p => Path.GetFullPath(Path.Combine(rootPath, p))).ToList();
             var dirIterator = new DirectoryInfo(rootPath)
                 .EnumerateDirectories("*", new EnumerationOptions
                 {
@@ -771,8 +772,10 @@ public class SnapshotService : ISnapshotService
                     AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint
                 });
 
-            // Process deepest directories first
-            foreach (var dir in dirIterator.Select(d => d.FullName).OrderByDescending(d => d.Length))
+            // Process deepest directories first, only those that held a removed file
+            foreach (var dir in dirIterator.Select(d => d.FullName)
+                .Where(d => removedFullPaths.Any(p => p.StartsWith(d + Path.DirectorySeparatorChar, StringComparison.Ordinal)))
+                .OrderByDescending(d => d.Length))
             {
                 try
                 {

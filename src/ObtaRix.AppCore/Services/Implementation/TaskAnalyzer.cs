@@ -239,7 +239,7 @@ public class TaskAnalyzer
 
             return new TaskAnalysisResult(title, complexity, summary, requiresPlan, isTaskClear, snapshotNeed, isFolderSpecific, isActionableTask);
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             _logger.LogWarning(ex, "Failed to parse analysis JSON");
             // Default to requiring snapshot, not folder specific

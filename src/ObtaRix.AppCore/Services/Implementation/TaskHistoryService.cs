@@ -13,6 +13,7 @@ public class TaskHistoryService : ITaskHistoryService
     private readonly string _filePath;
     private TaskHistoryData _data = new();
     private readonly SemaphoreSlim _semaphore = new(1, 1);
+    private readonly object _dataLock = new();
     private const int MaxTasks = 100;
     private const int AiSimilarityThreshold = 50;
     public TaskHistoryService(TaskAnalyzer taskAnalyzer, ILogger<TaskHistoryService> logger, string filePath)
@@ -64,34 +65,38 @@ public class TaskHistoryService : ITaskHistoryService
                         matchingTask = candidates[matchIndex].Task;
                 }
             }
-            if (matchingTask != null)
+            // Changed under the lock, as GetRecentTasks reads them from other threads
+            lock (_dataLock)
             {
-                _data.Usages.Add(new FolderUsage
+                if (matchingTask != null)
                 {
-                    TaskId = matchingTask.Id,
-                    FolderPath = normalizedFolder,
-                    Timestamp = DateTime.UtcNow
-                });
-                _logger.LogDebug("Reused existing task {TaskId} for folder {Folder}", matchingTask.Id, normalizedFolder);
+                    _data.Usages.Add(new FolderUsage
+                    {
+                        TaskId = matchingTask.Id,
+                        FolderPath = normalizedFolder,
+                        Timestamp = DateTime.UtcNow
+                    });
+                    _logger.LogDebug("Reused existing task {TaskId} for folder {Folder}", matchingTask.Id, normalizedFolder);
+                }
+                else
+                {
+                    var newTask = new HistoryTask
+                    {
+                        Description = taskSummary,
+                        IsFolderSpecific = isFolderSpecific
+                    };
+                    _data.Tasks.Add(newTask);
+                    _data.Usages.Add(new FolderUsage
+                    {
+                        TaskId = newTask.Id,
+                        FolderPath = normalizedFolder,
+                        Timestamp = DateTime.UtcNow
+                    });
+                    _logger.LogDebug("Created new task {TaskId} (FolderSpecific={FolderSpecific}) for folder {Folder}", newTask.Id, isFolderSpecific, normalizedFolder);
+                    PruneIfNeeded();
+                }
+                Save();
             }
-            else
-            {
-                var newTask = new HistoryTask
-                {
-                    Description = taskSummary,
-                    IsFolderSpecific = isFolderSpecific
-                };
-                _data.Tasks.Add(newTask);
-                _data.Usages.Add(new FolderUsage
-                {
-                    TaskId = newTask.Id,
-                    FolderPath = normalizedFolder,
-                    Timestamp = DateTime.UtcNow
-                });
-                _logger.LogDebug("Created new task {TaskId} (FolderSpecific={FolderSpecific}) for folder {Folder}", newTask.Id, isFolderSpecific, normalizedFolder);
-                PruneIfNeeded();
-            }
-            Save();
         }
         catch (Exception ex)
         {
@@ -105,8 +110,15 @@ public class TaskHistoryService : ITaskHistoryService
     public IReadOnlyList<TaskHistoryItem> GetRecentTasks(string? currentFolderPath, int maxItems = 4)
     {
         var normalizedCurrent = currentFolderPath != null ? NormalizePath(currentFolderPath) : null;
+        List<FolderUsage> usages;
+        List<HistoryTask> tasks;
+        lock (_dataLock)
+        {
+            usages = _data.Usages.ToList();
+            tasks = _data.Tasks.ToList();
+        }
         // Group usages by task, keep max timestamp and whether ever used in current folder
-        var grouped = _data.Usages
+        var grouped = usages
             .GroupBy(u => u.TaskId)
             .Select(g => new
             {
@@ -119,7 +131,7 @@ public class TaskHistoryService : ITaskHistoryService
         // Filter out folder-specific tasks that haven't been used in the current folder
         var filtered = grouped.Where(t =>
         {
-            var task = _data.Tasks.FirstOrDefault(x => x.Id == t.TaskId);
+            var task = tasks.FirstOrDefault(x => x.Id == t.TaskId);
             if (task == null) return false;
             if (task.IsFolderSpecific && !t.IsCurrentFolder)
                 return false;
@@ -132,7 +144,7 @@ public class TaskHistoryService : ITaskHistoryService
         var result = new List<TaskHistoryItem>();
         foreach (var entry in sorted.Take(maxItems).ToList())
         {
-            var task = _data.Tasks.FirstOrDefault(t => t.Id == entry.TaskId);
+            var task = tasks.FirstOrDefault(t => t.Id == entry.TaskId);
             if (task != null)
                 result.Add(new TaskHistoryItem(task.Description, entry.IsCurrentFolder));
         }
