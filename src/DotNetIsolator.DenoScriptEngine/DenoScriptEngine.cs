@@ -27,7 +27,7 @@ public class DenoScriptEngine : IDisposable
         {
             throw new InvalidOperationException(
                 "Bundled Deno runtime not found. Ensure the runtimes folder is included in your deployment. " +
-                $"Expected path pattern: runtimes/{DenoLocator.GetRuntimeIdentifier()}/native/{DenoLocator.GetExecutableName()}");
+                $"Expected path pattern: runtimes/{(DenoLocator.IsPlatformSupported() ? DenoLocator.GetRuntimeIdentifier() : "(unsupported platform)")}/native/{DenoLocator.GetExecutableName()}");
         }
 
         var runnerLogger = loggerFactory?.CreateLogger<DenoScriptRunner>();
@@ -80,14 +80,9 @@ public class DenoScriptEngine : IDisposable
             return ScriptExecutionResult.Error(new ArgumentException("Invalid script path"));
         }
 
-        // Create default options if not provided
-        options ??= new ScriptExecutionOptions();
-
-        // Only add script directory if not already explicitly specified
-        if (!options.AllowedDirectories.ContainsKey(scriptDirectory))
-        {
-            options.AllowedDirectories[scriptDirectory] = new DirectoryAccess(scriptDirectory, canRead: true, canWrite: false);
-        }
+        // Create default options if not provided, and run with a copy that adds the script directory
+        // unless already explicitly specified, so that the caller's options stay as they were
+        options = _runner.CloneOptionsWithScriptDir(options ?? new ScriptExecutionOptions(), scriptDirectory);
 
         return await _runner.RunFileAsync(scriptPath, options);
     }

@@ -134,7 +134,7 @@ public class DenoScriptRunner
         return !string.IsNullOrEmpty(version);
     }
 
-    private ScriptExecutionOptions CloneOptionsWithScriptDir(ScriptExecutionOptions original, string scriptDir)
+    internal ScriptExecutionOptions CloneOptionsWithScriptDir(ScriptExecutionOptions original, string scriptDir)
     {
         var clone = new ScriptExecutionOptions()
             .WithTimeout(original.Timeout)
@@ -339,6 +339,7 @@ public class DenoScriptRunner
                 try
                 {
                     process.Kill(true);
+                    process.WaitForExit(); // let the output handlers finish before the output is read
                 }
                 catch
                 {

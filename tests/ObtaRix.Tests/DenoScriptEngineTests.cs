@@ -75,10 +75,12 @@ public class DenoScriptEngineTests
             ("main.ts", "console.log(Deno.readTextFileSync(new URL('./data.txt', import.meta.url)));"),
             ("data.txt", "beside"));
 
-        var result = await _engine.ExecuteFileAsync(Path.Combine(folder, "main.ts"));
+        var options = new ScriptExecutionOptions();
+        var result = await _engine.ExecuteFileAsync(Path.Combine(folder, "main.ts"), options);
 
         Assert.True(result.Success, result.StandardError);
         Assert.Equal("beside\n", result.StandardOutput);
+        Assert.Empty(options.AllowedDirectories);
 
         var missing = await _engine.ExecuteFileAsync(Path.Combine(folder, "missing.ts"));
         Assert.IsType<FileNotFoundException>(missing.Exception);
@@ -95,6 +97,7 @@ public class DenoScriptEngineTests
         Assert.Null(info.RuntimeIdentifier);
         Assert.False(info.IsBundledDenoAvailable);
         Assert.Throws<FileNotFoundException>(() => new DenoScriptEngine("/no/such/deno"));
+        Assert.StartsWith("Bundled Deno runtime not found", Assert.Throws<InvalidOperationException>(() => new DenoScriptEngine()).Message);
     }
 
     [Fact]
