@@ -119,5 +119,7 @@ public class ExplorerViewModelTests
 
         _explorer.OnNavigated(_folder);
         Assert.Equal("", _explorer.SearchText);
+        await Task.Delay(700);
+        Assert.Equal(new[] { "search report" }, _navigator.Calls);
     }
 }

@@ -140,7 +140,7 @@ public partial class ExplorerPanel : UserControl, IExplorerNavigator
             }
 
             // Search only the current folder
-            var searchPath = $@"search-ms:displayname=Search&crumb=location:{currentPath}&crumb={Uri.EscapeDataString(searchText)}";
+            var searchPath = $@"search-ms:displayname=Search&crumb=location:{Uri.EscapeDataString(currentPath)}&crumb={Uri.EscapeDataString(searchText)}";
             _explorerBrowser.Navigate(ShellObject.FromParsingName(searchPath));
         }
         catch (Exception ex)

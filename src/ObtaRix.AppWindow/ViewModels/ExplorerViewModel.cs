@@ -117,7 +117,11 @@ public partial class ExplorerViewModel : ObservableObject
         IsEditingPath = false;
         UpdateBreadcrumbs(folderPath);
         CanNavigateUp = Directory.GetParent(folderPath) is not null;
-        SearchText = string.Empty;
+        // Clear the search box without searching again: the folder is already shown
+        _searchDebounce?.Cancel();
+        _searchText = string.Empty;
+        OnPropertyChanged(nameof(SearchText));
+        OnPropertyChanged(nameof(HasSearchText));
     }
 
     public void UpdateNavigationState(bool canGoBack, bool canGoForward)
