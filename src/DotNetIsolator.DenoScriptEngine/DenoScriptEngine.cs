@@ -27,7 +27,7 @@ public class DenoScriptEngine : IDisposable
         {
             throw new InvalidOperationException(
                 "Bundled Deno runtime not found. Ensure the runtimes folder is included in your deployment. " +
-                $"Expected path pattern: runtimes/{(DenoLocator.IsPlatformSupported() ? DenoLocator.GetRuntimeIdentifier() : "(unsupported platform)")}/native/{DenoLocator.GetExecutableName()}");
+                $"Expected path pattern: runtimes/{_locator.GetInstallationInfo().RuntimeIdentifier ?? "(unsupported platform)"}/native/{DenoLocator.GetExecutableName()}");
         }
 
         var runnerLogger = loggerFactory?.CreateLogger<DenoScriptRunner>();

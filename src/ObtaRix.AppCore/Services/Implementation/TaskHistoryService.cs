@@ -65,7 +65,7 @@ public class TaskHistoryService : ITaskHistoryService
                         matchingTask = candidates[matchIndex].Task;
                 }
             }
-            // Changed under the lock, as GetRecentTasks reads them from other threads
+            // Changed under the lock, as GetRecentTasks reads them from other threads; saving only reads them
             lock (_dataLock)
             {
                 if (matchingTask != null)
@@ -95,8 +95,8 @@ public class TaskHistoryService : ITaskHistoryService
                     _logger.LogDebug("Created new task {TaskId} (FolderSpecific={FolderSpecific}) for folder {Folder}", newTask.Id, isFolderSpecific, normalizedFolder);
                     PruneIfNeeded();
                 }
-                Save();
             }
+            Save();
         }
         catch (Exception ex)
         {
